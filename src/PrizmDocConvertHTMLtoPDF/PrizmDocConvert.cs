@@ -13,6 +13,11 @@ namespace PrizmDocConvertHTMLtoPDF
         private string _apiKey;
 
         /// <summary>
+        /// The address of the conversion service, set from the apiUrl in config.json
+        /// </summary>
+        public static string ApiUrl = "https://api.accusoft.com";
+
+        /// <summary>
         /// Create an instance of the wrapper
         /// </summary>
         /// <param name="apiKey">The API Key for the conversion service</param>
@@ -33,7 +38,7 @@ namespace PrizmDocConvertHTMLtoPDF
         /// <returns>The status the code</returns>
         public async Task<JObject> ConvertStatus(string processId, string affinityToken)
         {
-            string endpoint = "https://api.accusoft.com/v2/contentConverters/" + processId;
+            string endpoint = ApiUrl + "/v2/contentConverters/" + processId;
 
             using (WebClient client = new WebClient())
             {
@@ -55,7 +60,7 @@ namespace PrizmDocConvertHTMLtoPDF
         /// <returns>The full set of data from the api</returns>
         public async Task<JObject> Convert(string affinityToken, string fileID, string format = "pdf")
         {
-            Uri endpoint = new Uri("https://api.accusoft.com/v2/contentConverters");
+            Uri endpoint = new Uri(ApiUrl + "/v2/contentConverters");
 
             using (WebClient client = new WebClient())
             {
@@ -98,7 +103,7 @@ namespace PrizmDocConvertHTMLtoPDF
         public async Task DownloadWorkfile(string affinityToken, string workFile, string outfile)
         {
 
-            Uri endpoint = new Uri("https://api.accusoft.com/PCCIS/V1/WorkFile/" + workFile);
+            Uri endpoint = new Uri(ApiUrl + "/PCCIS/V1/WorkFile/" + workFile);
 
             using (WebClient client = new WebClient())
             {
@@ -133,7 +138,7 @@ namespace PrizmDocConvertHTMLtoPDF
             }
             string fileName = input.Name;
 
-            Uri endpoint = new Uri("https://api.accusoft.com/PCCIS/V1/WorkFile");
+            Uri endpoint = new Uri(ApiUrl + "/PCCIS/V1/WorkFile");
 
             using (WebClient client = new WebClient())
             {

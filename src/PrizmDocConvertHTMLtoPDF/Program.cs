@@ -19,6 +19,7 @@ namespace PrizmDocConvertHTMLtoPDF
             {
                 dynamic configFile = JObject.Parse(r.ReadToEnd());
                 ApiKey = configFile.apiKey;
+                PrizmDocConvert.ApiUrl = configFile.apiUrl;
 
             }
         }
@@ -61,7 +62,7 @@ namespace PrizmDocConvertHTMLtoPDF
                 string converteraffinityToken = (string)convertresult.SelectToken("affinityToken");
 
                 if (verbose) Console.WriteLine("Affinity Token: " + converteraffinityToken);
-                if (verbose) Console.WriteLine("URL:  https://api.accusoft.com/v2/contentConverters/" + processId);
+                if (verbose) Console.WriteLine("URL:  " + PrizmDocConvert.ApiUrl + "/v2/contentConverters/" + processId);
 
                 //Watch the progress
                 JObject convertStatus = RunConvertStatus(processId, converteraffinityToken).Result;
