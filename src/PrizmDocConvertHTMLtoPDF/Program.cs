@@ -71,7 +71,7 @@ namespace PrizmDocConvertHTMLtoPDF
                 if (verbose) Console.WriteLine("Getting status");
                 string status = (string)convertresult.SelectToken("state");
                 if (verbose) Console.WriteLine("Status: " + status);
-                while (!status.Equals("complete"))
+                while ("processing".Equals(status))
                 {
                     System.Threading.Thread.Sleep(30000);
                     convertStatus = RunConvertStatus(processId, converteraffinityToken).Result;
@@ -79,6 +79,10 @@ namespace PrizmDocConvertHTMLtoPDF
                     if (verbose) Console.WriteLine("Conversion process: " + status);
                     if (verbose) Console.WriteLine((string)convertStatus.SelectToken("percentComplete"));
 
+                }
+                if (!"complete".Equals(status))
+                {
+                    return false;
                 }
 
                 //create a new workfile and save it

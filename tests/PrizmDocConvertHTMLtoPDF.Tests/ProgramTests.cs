@@ -5,6 +5,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PrizmDocConvertHTMLtoPDF.Tests
@@ -40,6 +42,15 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
         private static object Call(string method, params object[] arguments)
         {
             return typeof(Program).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+        }
+
+        private static int FreePort()
+        {
+            TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
+            return port;
         }
 
         private static void WriteConfig(string apiKey, string apiUrl)
@@ -90,10 +101,7 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
         [Fact]
         public void ConvertFileToPDFThroughTheStandInWritesAPdf()
         {
-            TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
-            freePort.Start();
-            int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
-            freePort.Stop();
+            int port = FreePort();
             PrizmDocServer server = new PrizmDocServer();
             server.Start(port);
             try
@@ -106,6 +114,45 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A conversion that the service reports in the error state, or with no state,
+        /// ends the job with false at once and writes nothing
+        /// </summary>
+        [Theory]
+        [InlineData("error")]
+        [InlineData(null)]
+        public void ConvertFileToPDFWithConversionErrorReturnsFalse(string state)
+        {
+            int port = FreePort();
+            HttpListener service = new HttpListener();
+            service.Prefixes.Add("http://localhost:" + port + "/");
+            service.Start();
+            Task.Run(() =>
+            {
+                while (service.IsListening)
+                {
+                    HttpListenerContext context = service.GetContext();
+                    byte[] answer = Encoding.UTF8.GetBytes(new JObject(
+                        new JProperty("fileId", "file"), new JProperty("processId", "process"), new JProperty("state", state)).ToString());
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                WriteConfig("any key", "http://localhost:" + port);
+                File.WriteAllText("page.html", "<p>Hello</p>");
+                Task<object> job = Task.Run(() => Call("ConvertFileToPDF", "page.html", "page.pdf", false));
+                Assert.True(job.Wait(TimeSpan.FromSeconds(20)));
+                Assert.False((bool)job.Result);
+                Assert.False(File.Exists("page.pdf"));
+            }
+            finally
+            {
+                service.Close();
             }
         }
     }
