@@ -124,7 +124,7 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
         [Theory]
         [InlineData("error")]
         [InlineData(null)]
-        public void ConvertFileToPDFWithConversionErrorReturnsFalse(string state)
+        public async Task ConvertFileToPDFWithConversionErrorReturnsFalse(string state)
         {
             int port = FreePort();
             HttpListener service = new HttpListener();
@@ -146,8 +146,8 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
                 WriteConfig("any key", "http://localhost:" + port);
                 File.WriteAllText("page.html", "<p>Hello</p>");
                 Task<object> job = Task.Run(() => Call("ConvertFileToPDF", "page.html", "page.pdf", false));
-                Assert.True(job.Wait(TimeSpan.FromSeconds(20)));
-                Assert.False((bool)job.Result);
+                Assert.Same(job, await Task.WhenAny(job, Task.Delay(TimeSpan.FromSeconds(20))));
+                Assert.False((bool)await job);
                 Assert.False(File.Exists("page.pdf"));
             }
             finally
