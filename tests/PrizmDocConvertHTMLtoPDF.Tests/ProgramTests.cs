@@ -130,7 +130,7 @@ namespace PrizmDocConvertHTMLtoPDF.Tests
             HttpListener service = new HttpListener();
             service.Prefixes.Add("http://localhost:" + port + "/");
             service.Start();
-            Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 while (service.IsListening)
                 {
